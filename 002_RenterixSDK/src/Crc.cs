@@ -1,0 +1,9 @@
+/// <summary>
+/// Used by test through the static ComputeCRC method.
+/// </summary>
+internal class Crc
+{
+    public Crc()
+    {
+    } // Crc
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// FingerImage calls EncodeWSQ and DecodeWSQ on this type.
+/// </summary>
+public class wsqInterface
+{
+}
