@@ -66,9 +66,10 @@ namespace Renterix_SDK
             _lradio = localRadio;
             _callBack = callBack;
             _enumerateForSeconds = enumerateForSeconds;
+            _exitThread = false;
+            this.discoveryinProcess = true;
             _enumThreadID = new Thread(new ThreadStart(this._EntryPoint));
             _enumThreadID.Start();
-            this.discoveryinProcess = true;
             return true;
         }
         [return: MarshalAs(UnmanagedType.U1)]
@@ -83,9 +84,9 @@ namespace Renterix_SDK
             _callBack = callBack;
             // The saved-device lookup has no timed scan, so its duration is zero.
             _enumerateForSeconds = 0;
+            this.discoveryinProcess = true;
             _enumThreadID = new Thread(new ThreadStart(this._SearchforSavedDevices));
             _enumThreadID.Start();
-            this.discoveryinProcess = true;
             return true;
         }
 

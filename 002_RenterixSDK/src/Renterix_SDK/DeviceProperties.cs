@@ -54,6 +54,76 @@ namespace Renterix_SDK
         public int IncompleteChargeCycles;
 
         /// <summary>
+        /// Fills every field from a 256-byte property block laid out as RENTERIX_DEVICE_PROPERTIES.
+        /// </summary>
+        internal unsafe DeviceProperties(byte[] data)
+        {
+            fixed (byte* p = data)
+            {
+                RENTERIX_DEVICE_PROPERTIES* block = (RENTERIX_DEVICE_PROPERTIES*)p;
+                FrequentBTList = new List<FrequentBTList_Item>();
+                for (int i = 0; i < RENTERIX_DEVICE_PROPERTIES.FREQUENT_LIST_ITEMS; i++)
+                {
+                    byte* item = block->FrequentBTList + (i * 8);
+                    byte[] mac = _Bytes(item, 6);
+                    if (_isValidMAC(mac))
+                    {
+                        FrequentBTList_Item entry = new FrequentBTList_Item();
+                        entry.MAC_Address = _GetDeviceMACAddr(mac);
+                        entry.devType = (BTProtocol)item[6];
+                        entry.enabled = item[7] != 0;
+                        FrequentBTList.Add(entry);
+                    }
+                }
+                DeviceIdleTimeOutSec = block->DeviceIdleTimeOutSec;
+                DeviceConnectedTimeout = block->DeviceConnectedTimeout;
+                BatteryCutOff_Percentage = block->BatteryCutOff_Percentage;
+                DeviceVersion0 = block->DeviceVersion0;
+                DeviceVersion1 = block->DeviceVersion1;
+                ProductID = block->ProductID;
+                IsCharging = block->IsCharging != 0;
+                BootloaderVersion0 = block->BootloaderVersion0;
+                BootloaderVersion1 = block->BootloaderVersion1;
+
+                ProductSerialNumber = _GetDeviceSN(_Bytes(block->ProductSerialNumber, 16));
+                MAC_Address = _GetDeviceMACAddr(_Bytes(block->MAC_Address, 6));
+                manufacturerString = new string((sbyte*)block->manufacturerString);
+                usbSerialNumber = new string((sbyte*)block->usbSerialNumber);
+                deviceReleaseNumber = block->deviceReleaseNumber;
+                deviceVID = block->deviceVID;
+                devicePID = block->devicePID;
+
+                AutoConnectBackFeature = block->AutoConnectBackFeature != 0;
+                AutoConnectBackFrequency = block->AutoConnectBackFrequency;
+                AutoConnectBackAttemptCount = block->AutoConnectBackAttemptCount;
+                Current_ConnectBack_MAC_Address = _GetDeviceMACAddr(_Bytes(block->Current_ConnectBack_MAC_Address, 6));
+                connectbackDeviceType = (BTProtocol)block->connectbackDeviceType;
+
+                isSensorPowered = block->isSensorPowered != 0;
+                ConnectionPasswordEnabled = block->ConnectionPasswordEnabled != 0;
+                MAC_AccessControlEnabled = block->MAC_AccessControlEnabled != 0;
+
+                stateOfCharge = block->stateOfCharge;
+                Voltage = block->Voltage;
+                Current = block->Current;
+                Temperature = block->Temperature;
+                AbsoluteRemainingChargeValue = block->AbsoluteRemainingChargeValue;
+                RemTime = block->RemTime;
+                batteryState = (RENTERIX_BATERRYSTATES)block->batteryState;
+                powerSource = (RENTERIX_PWRSOURCES)block->powerSource;
+                CompletedChargeCycles = block->CompletedChargeCycles;
+                IncompleteChargeCycles = block->IncompleteChargeCycles;
+            }
+        }
+
+        private static unsafe byte[] _Bytes(byte* from, int count)
+        {
+            byte[] bytes = new byte[count];
+            Marshal.Copy((IntPtr)from, bytes, 0, count);
+            return bytes;
+        }
+
+        /// <summary>
         /// Reads the first 16 bytes, strips trailing 0xFF bytes and hex-encodes the rest. Then the
         /// first 8 hex digits (4 bytes) are dropped. For example, 12 remaining bytes give 24 digits
         /// and return the last 16. Input shorter than 16 bytes throws inside the try and returns
@@ -127,5 +197,54 @@ namespace Renterix_SDK
             }
             return retval == 0 ? false : true;
         }
+    }
+
+    /// <summary>
+    /// The device's 256-byte property block. Offset 0 holds 61418 once the block is loaded; the
+    /// setters patch offsets 13, 161 and 203.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 256)]
+    internal unsafe struct RENTERIX_DEVICE_PROPERTIES
+    {
+        internal const ushort SIGNATURE = 61418;
+        internal const int FREQUENT_LIST_ITEMS = 8;
+
+        [FieldOffset(0)] public ushort Signature;
+        [FieldOffset(2)] public byte DeviceVersion0;
+        [FieldOffset(3)] public byte DeviceVersion1;
+        [FieldOffset(4)] public byte ProductID;
+        [FieldOffset(5)] public byte IsCharging;
+        [FieldOffset(6)] public byte BootloaderVersion0;
+        [FieldOffset(7)] public byte BootloaderVersion1;
+        [FieldOffset(8)] public ushort DeviceIdleTimeOutSec;
+        [FieldOffset(10)] public ushort DeviceConnectedTimeout;
+        [FieldOffset(12)] public byte isSensorPowered;
+        [FieldOffset(13)] public byte BatteryCutOff_Percentage;
+        [FieldOffset(14)] public byte ConnectionPasswordEnabled;
+        [FieldOffset(15)] public byte MAC_AccessControlEnabled;
+        [FieldOffset(16)] public fixed byte ProductSerialNumber[16];
+        [FieldOffset(32)] public fixed byte MAC_Address[6];
+        [FieldOffset(38)] public ushort deviceReleaseNumber;
+        [FieldOffset(40)] public ushort deviceVID;
+        [FieldOffset(42)] public ushort devicePID;
+        [FieldOffset(44)] public fixed byte usbSerialNumber[16];
+        [FieldOffset(60)] public fixed byte manufacturerString[32];
+        // FREQUENT_LIST_ITEMS entries of 8 bytes: MAC address (6), BTProtocol, enabled.
+        [FieldOffset(92)] public fixed byte FrequentBTList[64];
+        [FieldOffset(156)] public byte AutoConnectBackFeature;
+        [FieldOffset(157)] public byte connectbackDeviceType;
+        [FieldOffset(161)] public byte AutoConnectBackAttemptCount;
+        [FieldOffset(162)] public fixed byte Current_ConnectBack_MAC_Address[6];
+        [FieldOffset(168)] public float stateOfCharge;
+        [FieldOffset(172)] public ushort Voltage;
+        [FieldOffset(174)] public short Current;
+        [FieldOffset(176)] public float Temperature;
+        [FieldOffset(180)] public ushort AbsoluteRemainingChargeValue;
+        [FieldOffset(182)] public ushort RemTime;
+        [FieldOffset(184)] public byte batteryState;
+        [FieldOffset(185)] public byte powerSource;
+        [FieldOffset(186)] public ushort CompletedChargeCycles;
+        [FieldOffset(188)] public ushort IncompleteChargeCycles;
+        [FieldOffset(203)] public byte AutoConnectBackFrequency;
     }
 }

@@ -59,6 +59,8 @@ namespace Renterix_SDK
         {
             // Initialize control structures
             this._gp_propertyblockData = ((RENTERIX_DEVICE_PROPERTIES*)Marshal.AllocHGlobal(256).ToPointer());
+            this._devIO = ((DeviceIO*)Marshal.AllocHGlobal(sizeof(DeviceIO)).ToPointer());
+            this._devIO->socket = IntPtr.Zero;
             this._sessionID = 0;
             this._minFWVerReuired = 20;
             this._isConnected = false;
@@ -240,6 +242,7 @@ namespace Renterix_SDK
         } // DestroyInstance
         internal static void AddBTDevice(string devName, string macAddress)
         {
+            RenterixDevice._m_instance._BTdevList[devName] = macAddress;
         } // AddBTDevice
         private DeviceProperties _getProperties()
         {
@@ -357,15 +360,19 @@ namespace Renterix_SDK
         private void _asyncScanThread(object paramObj)
         {
             postbackThreadParams pt = (postbackThreadParams)paramObj;
-            pt.fi = this._CaptureImageonBT(true, pt.timeout, (FingerscanProgress)pt.callBack);
+            lock (this._instance_lock)
+            {
+                pt.Image = this._CaptureImageonBT(true, pt.timeout, (FingerscanProgress)pt.callBack);
+            }
             Thread pt_thread = new Thread(new ParameterizedThreadStart(this._postbackMessage));
             // Marshal callback messages to app thread context here
             pt_thread.Start(pt);
+            this._asyncScanThreadhwnd = null;
         } // _asyncScanThread
         private void _postbackMessage(object paramObj)
         {
             postbackThreadParams pt = (postbackThreadParams)paramObj;
-            ((FingerscanProgress)pt.callBack)(pt.fi);
+            ((FingerscanProgress)pt.callBack)(pt.Image);
         } // _postbackMessage
         /// <summary>
         /// For synchronous calls nothing is posted. For asynchronous calls the callback fires on a
@@ -382,7 +389,7 @@ namespace Renterix_SDK
             pt = new postbackThreadParams();
             pt.callBack = callback;
             threadx = new Thread(new ParameterizedThreadStart(this._postbackMessage));
-            pt.fi = fi;
+            pt.Image = fi;
             threadx.Start(pt);
             return fi;
         } // _CallbackIfRequired
@@ -421,7 +428,7 @@ namespace Renterix_SDK
             {
                 pt.callBack = callback;
                 threadx = new Thread(new ParameterizedThreadStart(this._postbackMessage));
-                pt.fi = fi;
+                pt.Image = fi;
                 threadx.Start(pt);
             } // if
             return fi;
