@@ -94,6 +94,7 @@ internal unsafe class ScannerStandIn
             _link.Close();
         _link = link;
         _session = 0;
+        _sensorOn = false;
         _grabStep = 0;
         Thread thread = new Thread(() => _Serve(link));
         thread.IsBackground = true;
@@ -162,10 +163,7 @@ internal unsafe class ScannerStandIn
         else if (_session == 0 || session != _session)
             reply[0] = Constants.RENTERIX_INVALID_SESSION;
         else if (command == Constants.RENTERIX_CLOSESEESION || command == Constants.RENTERIX_SHUTDOWN)
-        {
             _session = 0;
-            _sensorOn = _sensorOn && command == Constants.RENTERIX_CLOSESEESION;
-        }
         else if (command == Constants.RENTERIX_SETPWD)
         {
             if (_password.Length > 0)
