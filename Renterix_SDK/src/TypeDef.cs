@@ -185,8 +185,7 @@ internal class DataPacket
     [return: MarshalAs(UnmanagedType.U1)]
     static bool IsValidResponse(byte cmd)
     {
-        bool validResponse;
-        validResponse = (cmd == Constants.RENTERIX_GET_DEVICE_PROPERTIES_RESPONSE || 
+        return (cmd == Constants.RENTERIX_GET_DEVICE_PROPERTIES_RESPONSE || 
             cmd == Constants.RENTERIX_GET_DEVICE_SN_RESPONSE ||
             cmd == Constants.RENTERIX_GET_BATTERY_VOLTAGE_RESPONSE ||
             cmd == Constants.RENTERIX_GET_DEVICE_MAC_RESPONSE ||
@@ -195,6 +194,5 @@ internal class DataPacket
             || cmd == Constants.RENTERIX_GRABIMAGE_RESPONSE_P1
             || cmd == Constants.RENTERIX_GRABIMAGE_RESPONSE_P2 || cmd == Constants.RENTERIX_GRABIMAGE_RESPONSE_P3 || cmd == Constants.RENTERIX_GRABIMAGE_RESPONSE_P4 ||
             cmd == Constants.RENTERIX_OPENSESSION_RESPONSE);
-        return validResponse;
     }
 }

@@ -56,7 +56,7 @@ namespace Renterix_SDK
                 return false;
             // Both a radio handle and a callback are required. A LocalRadio whose handle was
             // closed and nulled by cleanup is refused here.
-            if ((void*)localRadio.lradio == null || (MulticastDelegate)callBack == null)
+            if (localRadio.lradio == null || callBack == null)
                 return false;
 
             // Zero, or anything above 30, becomes 30 seconds. Other values, negative ones
@@ -77,7 +77,7 @@ namespace Renterix_SDK
         {
             if (discoveryinProcess)
                 return false;
-            if ((void*)localRadio.lradio == null || (MulticastDelegate)callBack == null)
+            if (localRadio.lradio == null || callBack == null)
                 return false;
 
             _lradio = localRadio;

@@ -256,7 +256,7 @@ namespace Renterix_SDK
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool _setDeviceIdleTimeOut(int timeOutsec)
         {
-            if (((ulong)((long)(timeOutsec - 1)) <= 65534UL) && this._PropertyBlockLoaded())
+            if ((timeOutsec >= 1) && (timeOutsec <= 65535) && this._PropertyBlockLoaded())
             {
                 this._gp_propertyblockData->DeviceIdleTimeOutSec = (ushort)timeOutsec;
                 return this._SavePropertyBlock(this._gp_propertyblockData);
@@ -270,7 +270,7 @@ namespace Renterix_SDK
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool _setDeviceConnectedTimeOut(int timeOutsec)
         {
-            if (((ulong)((long)(timeOutsec - 1)) <= 65534UL) && this._PropertyBlockLoaded())
+            if ((timeOutsec >= 1) && (timeOutsec <= 65535) && this._PropertyBlockLoaded())
             {
                 this._gp_propertyblockData->DeviceConnectedTimeout = (ushort)timeOutsec;
                 return this._SavePropertyBlock(this._gp_propertyblockData);

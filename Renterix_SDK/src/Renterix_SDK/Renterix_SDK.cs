@@ -58,7 +58,7 @@ namespace Renterix_SDK
         private unsafe RenterixDevice()
         {
             // Initialize control structures
-            this._gp_propertyblockData = ((RENTERIX_DEVICE_PROPERTIES*)Marshal.AllocHGlobal(256).ToPointer());
+            this._gp_propertyblockData = ((RENTERIX_DEVICE_PROPERTIES*)Marshal.AllocHGlobal(sizeof(RENTERIX_DEVICE_PROPERTIES)).ToPointer());
             this._devIO = ((DeviceIO*)Marshal.AllocHGlobal(sizeof(DeviceIO)).ToPointer());
             this._devIO->socket = IntPtr.Zero;
             this._sessionID = 0;
@@ -267,28 +267,27 @@ namespace Renterix_SDK
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool _setDeviceAutoConnectCount(int count)
         {
-            // Casting to ulong makes values below 1 wrap to huge numbers, so one test accepts
-            // exactly 1..50. Example: 0 - 1 = -1 becomes 2^64-1 and is rejected.
-            if (((ulong)((long) (count - 1)) <= 49UL))
+            // Accepts 1..50.
+            if ((count >= 1) && (count <= 50))
             {
                 Packet packet;
                 // When the first 16 bits of the block are not 61418, the block is first fetched
                 // from the device. This keeps the save from writing back stale bytes around the
                 // patched one.
-                if (((*(ushort*)((sbyte*)this._gp_propertyblockData)) != 61418))
+                if (this._gp_propertyblockData->Signature != RENTERIX_DEVICE_PROPERTIES.SIGNATURE)
                 {
                     packet = this._LoadPropertyBlock();
-                    if (((packet == null))) return false;
+                    if (packet == null) return false;
                     if (((packet.command != Constants.RENTERIX_GET_DEVICE_PROPERTIES_RESPONSE) || 
                         (packet.totalLength != Constants.RENTERIX_DEVICE_PROPERTIES_RESPONSEDATA_LEN)))
                     {
                         return false;
                     } // if
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 161L))))) = ((sbyte) count);
+                    this._gp_propertyblockData->AutoConnectBackAttemptCount = (byte)count;
                 }
                 else
                 {
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 161L))))) = ((sbyte) count);
+                    this._gp_propertyblockData->AutoConnectBackAttemptCount = (byte)count;
                 } // if
                 return this._SavePropertyBlock(this._gp_propertyblockData);
             } // if
@@ -300,25 +299,24 @@ namespace Renterix_SDK
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool _setDeviceAutoShutdown(int batteryPercent)
         {
-            // The same wrapping range test, accepting 5..20. Example: 4 - 5 = -1 wraps and is
-            // rejected; 20 - 5 = 15 passes.
-            if (((ulong)((long) (batteryPercent - 5)) <= 15UL))
+            // Accepts 5..20.
+            if ((batteryPercent >= 5) && (batteryPercent <= 20))
             {
                 Packet packet;
-                if (((*(ushort*)((sbyte*)this._gp_propertyblockData)) != 61418))
+                if (this._gp_propertyblockData->Signature != RENTERIX_DEVICE_PROPERTIES.SIGNATURE)
                 {
                     packet = this._LoadPropertyBlock();
-                    if (((packet == null))) return false;
+                    if (packet == null) return false;
                     if (((packet.command != Constants.RENTERIX_GET_DEVICE_PROPERTIES_RESPONSE) || 
                         (packet.totalLength != Constants.RENTERIX_DEVICE_PROPERTIES_RESPONSEDATA_LEN)))
                     {
                         return false;
                     } // if
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 13L))))) = ((sbyte) batteryPercent);
+                    this._gp_propertyblockData->BatteryCutOff_Percentage = (byte)batteryPercent;
                 }
                 else
                 {
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 13L))))) = ((sbyte) batteryPercent);
+                    this._gp_propertyblockData->BatteryCutOff_Percentage = (byte)batteryPercent;
                 } // if
                 return this._SavePropertyBlock(this._gp_propertyblockData);
             } // if
@@ -330,24 +328,24 @@ namespace Renterix_SDK
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool _setDeviceAutoConnectFrequency(int frequencysecs)
         {
-            // The wrapping range test accepts only 1..5.
-            if (((ulong)((long) (frequencysecs - 1)) <= 4UL))
+            // Accepts 1..5.
+            if ((frequencysecs >= 1) && (frequencysecs <= 5))
             {
                 Packet packet;
-                if (((*(ushort*)((sbyte*)this._gp_propertyblockData)) != 61418))
+                if (this._gp_propertyblockData->Signature != RENTERIX_DEVICE_PROPERTIES.SIGNATURE)
                 {
                     packet = this._LoadPropertyBlock();
-                    if (((packet == null))) return false;
+                    if (packet == null) return false;
                     if (((packet.command != Constants.RENTERIX_GET_DEVICE_PROPERTIES_RESPONSE) || 
                         (packet.totalLength != Constants.RENTERIX_DEVICE_PROPERTIES_RESPONSEDATA_LEN)))
                     {
                         return false;
                     } // if
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 203L))))) = ((sbyte) frequencysecs);
+                    this._gp_propertyblockData->AutoConnectBackFrequency = (byte)frequencysecs;
                 }
                 else
                 {
-                    (*(((sbyte*)((void*)((long)((sbyte*)this._gp_propertyblockData) + 203L))))) = ((sbyte) frequencysecs);
+                    this._gp_propertyblockData->AutoConnectBackFrequency = (byte)frequencysecs;
                 } // if
                 return this._SavePropertyBlock(this._gp_propertyblockData);
             } // if
@@ -422,9 +420,8 @@ namespace Renterix_SDK
             // receives the complete image.
             fi._putWSQImage(imageBuffer);
             fi.capture_Status = FingerImage.ImageCaptureStatus.IMAGE_CAPTURED;
-            byte _b = ((aSync == 0)) ? ((byte)0) : ((byte)1);
             pt = new postbackThreadParams();
-            if (_b != 0)
+            if (aSync != 0)
             {
                 pt.callBack = callback;
                 threadx = new Thread(new ParameterizedThreadStart(this._postbackMessage));
