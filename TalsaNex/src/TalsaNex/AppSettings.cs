@@ -16,8 +16,7 @@ namespace TalsaNex
 
         public AppSettings()
         {
-            List<string> AppSettings = null;
-            AppSettings = ReadSettingFile ();
+            List<string> AppSettings = ReadSettingFile ();
             // A null list means the file could not be opened or read, so defaults are written and
             // read back before loading.
             if (AppSettings == null) {
@@ -56,7 +55,7 @@ namespace TalsaNex
                 if (entry != null) {
                     if (entry.Length == 2) {
                         if (entry [0].ToLower ().Trim ().Equals ("capturesavedirectory")) {
-                            string value = Convert.ToString (entry [1].Trim ());
+                            string value = entry [1].Trim ();
                             CaptureSaveDirectory = value;
                             return true;
                         } else if (entry [0].ToLower ().Trim ().Equals ("saveimages")) {
@@ -120,15 +119,15 @@ namespace TalsaNex
         private List<string> ReadSettingFile()
         {
             StreamReader srStreamReader = null;
-            string sMachine;
+            string sLine;
             List<string> AppSettings = new List<string>();
             try
             {
                 srStreamReader = new StreamReader(settingFilePath);
-                sMachine = srStreamReader.ReadLine();
-                while (sMachine != null) {
-                    AppSettings.Add(sMachine);
-                    sMachine = srStreamReader.ReadLine();
+                sLine = srStreamReader.ReadLine();
+                while (sLine != null) {
+                    AppSettings.Add(sLine);
+                    sLine = srStreamReader.ReadLine();
                 }
             }
             catch (Exception ex)
@@ -147,14 +146,14 @@ namespace TalsaNex
         {
             if (settings == null)
                 return false;
-            StreamWriter swStreamReader = null;
+            StreamWriter swStreamWriter = null;
             try
             {
                 // false overwrites the whole file rather than appending, so every save rewrites
                 // both keys.
-                swStreamReader = new StreamWriter(settingFilePath, false);
+                swStreamWriter = new StreamWriter(settingFilePath, false);
                 for (int i = 0; i < settings.Count; i++) {
-                    swStreamReader.WriteLine(settings[i]);
+                    swStreamWriter.WriteLine(settings[i]);
                 }
             }
             catch (Exception ex)
@@ -163,8 +162,8 @@ namespace TalsaNex
             }
             finally
             {
-                if (swStreamReader != null)
-                    swStreamReader.Close();
+                if (swStreamWriter != null)
+                    swStreamWriter.Close();
             }
             return true;
         }
