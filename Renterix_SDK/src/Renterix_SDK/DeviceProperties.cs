@@ -195,7 +195,7 @@ namespace Renterix_SDK
                 }
 
             }
-            return retval == 0 ? false : true;
+            return retval != 0;
         }
     }
 

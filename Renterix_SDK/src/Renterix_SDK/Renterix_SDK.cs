@@ -8,7 +8,7 @@ namespace Renterix_SDK
     public sealed partial class RenterixDevice : IDisposable
     {
         /// <summary>
-        /// Stored but not read in this file; initialised to 20 in the constructor.
+        /// Lowest firmware version (DeviceVersion0 * 10 + DeviceVersion1) that initialize accepts.
         /// </summary>
         private int _minFWVerReuired;
         private int _sessionID;
