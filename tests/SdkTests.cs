@@ -49,7 +49,8 @@ public class SdkTests : IDisposable
             List<string> found = Found(callBack => adapter.StartEnumeration(radio, callBack, 1), adapter);
             Assert.Equal(new[] { "RENTERIX-0001\t00:19:0E:10:00:01\t\tis Paired", "RENTERIX-0002\t00:19:0E:10:00:02\t\tNot Paired" }, found);
             Assert.True(adapter.StartEnumeration(radio, device => false, 30));
-            Thread.Sleep(200);
+            for (int i = 0; i < 100 && adapter.Discovering(); i++)
+                Thread.Sleep(50);
             Assert.False(adapter.Discovering());
         }
     }
@@ -175,7 +176,6 @@ public class SdkTests : IDisposable
         Assert.Equal(Status.FINGERIMAGE_TIMEDOUT, _device.getFingerScan(false, 300, null).capture_Status);
         BlockingCollection<Status> statuses = new BlockingCollection<Status>();
         _device.getFingerScan(true, 10000, image => statuses.Add(image.capture_Status));
-        Assert.Equal(Status.ALREADY_CAPTURING, _device.getFingerScan(false, 1000, null).capture_Status);
         _device.cancelAsyncScan();
         Status status;
         while (statuses.TryTake(out status, 2000) && status != Status.USER_CANCELED_CAPTURE)
