@@ -38,6 +38,12 @@ public unsafe class ProtocolTests
         Assert.Null(DataPacket.getPacket(buffer, 5));
         Assert.False(buffer.hasData());
 
+        byte[] shortHeader = Reply(Constants.RENTERIX_ERROR_PACKET, 5, null);
+        shortHeader[4] = 5;
+        buffer.put(shortHeader, shortHeader.Length);
+        Assert.Null(DataPacket.getPacket(buffer, 5));
+        Assert.False(buffer.hasData());
+
         buffer.put(reply, reply.Length - 1);
         Assert.Null(DataPacket.getPacket(buffer, 5));
         buffer.put(reply, reply.Length - 1, 1);

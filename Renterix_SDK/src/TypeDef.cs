@@ -138,8 +138,9 @@ internal class DataPacket
         int realDataLength = (((peekdata[11] * 256) + peekdata[10]) * 256 + peekdata[9]) * 256 + peekdata[8];
         int sessionID = (((peekdata[15] * 256) + peekdata[14]) * 256 + peekdata[13]) * 256 + peekdata[12];
 
-        // Declared data must fit after the 20-byte header.
-        if ((realDataLength < 0) ||
+        // The packet must hold at least its header, and declared data must fit after the 20-byte
+        // header.
+        if ((totalLength < readLength) || (realDataLength < 0) ||
             ((realDataLength > 0) && (realDataLength > totalLength - Constants.RENTERIX_PACKET_HEADER_SIZE_WITHCRC)))
         {
             dBuffer.reset();
@@ -147,7 +148,7 @@ internal class DataPacket
         }
 
         // Not all of the packet has arrived yet. The bytes are kept so later data can complete it.
-        if ((totalLength < readLength) || (totalLength > dBuffer.getPosition()))
+        if (totalLength > dBuffer.getPosition())
         {
             return null;
         }
