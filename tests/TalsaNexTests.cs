@@ -29,6 +29,12 @@ public class TalsaNexTests
         AppSettings readBack = new AppSettings();
         Assert.False(readBack.SaveImages);
         Assert.Equal(_settingsFolder, readBack.CaptureSaveDirectory);
+
+        // A settings file that cannot be written leaves the defaults loaded.
+        string unwritable = Path.Combine(_settingsFolder, "unwritable");
+        Directory.CreateDirectory(Path.Combine(unwritable, "Renterix Biometric Solutions", "AppSettings.dat"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", unwritable);
+        Assert.True(new AppSettings().SaveImages);
     }
 
     private static void WaitFor(Func<bool> done)

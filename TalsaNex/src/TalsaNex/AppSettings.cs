@@ -20,11 +20,13 @@ namespace TalsaNex
             // A null list means the file could not be opened or read, so defaults are written and
             // read back before loading.
             if (AppSettings == null) {
-                WriteSettingFile(CreateDefaultSettings());
-                // If the defaults could not be written, this read fails again and returns null,
-                // and LoadProperties then throws on the null list.
-                AppSettings = ReadSettingFile();
-                LoadProperties(AppSettings);
+                List<string> defaults = CreateDefaultSettings();
+                WriteSettingFile(defaults);
+                // If the defaults could not be written, this read fails again and the defaults are
+                // loaded as they are; if they could not be made either, nothing is loaded.
+                AppSettings = ReadSettingFile() ?? defaults;
+                if (AppSettings != null)
+                    LoadProperties(AppSettings);
             } else {
                 LoadProperties(AppSettings);
             }
