@@ -132,8 +132,8 @@ public class FingerImage
     {
         try
         {
-            // The array is allocated only once. A later, longer buffer throws and is ignored.
-            if(this._wsqImagedata == null )
+            // The array is allocated again whenever the buffer's length differs from it.
+            if(this._wsqImagedata == null || this._wsqImagedata.Length != buffer.Length)
             {
                 this._wsqImagedata = new byte[buffer.Length];
             }
@@ -141,9 +141,8 @@ public class FingerImage
             byte[] rawdata = wsqInterface.DecodeWSQ(this._wsqImagedata);
             if(rawdata != null)
                 Buffer.BlockCopy(rawdata, 0, _mImageData, 0, rawdata.Length);
-            // The image is set valid even when decoding returns null; the pixel buffer then keeps
-            // its previous contents.
-            _m_isValidImage = true; 
+            // The image is valid only when decoding gave its pixels.
+            _m_isValidImage = (rawdata != null);
         }
         catch (Exception x)
         {

@@ -417,9 +417,9 @@ namespace Renterix_SDK
                 Buffer.BlockCopy(_imgP4.data, 0, imageBuffer, 
                     _imgP1.realDataLen + _imgP2.realDataLen + _imgP3.realDataLen, _imgP4.realDataLen);
             // The status is marked captured only after the image is stored, so the second callback
-            // receives the complete image.
+            // receives the complete image; an image that did not decode ends as ERROR_UNKNOWN.
             fi._putWSQImage(imageBuffer);
-            fi.capture_Status = FingerImage.ImageCaptureStatus.IMAGE_CAPTURED;
+            fi.capture_Status = fi.isValidImage() ? FingerImage.ImageCaptureStatus.IMAGE_CAPTURED : FingerImage.ImageCaptureStatus.ERROR_UNKNOWN;
             pt = new postbackThreadParams();
             if (aSync != 0)
             {
